@@ -23,18 +23,18 @@ public static class CadPlacer
         // The click position is reused as the height source for placement, so it is read before
         // resolving the curve.
         XYZ point = pick.GlobalPoint;
-        if (!CadGeometry.TryHitFromPick(uidoc.Document, pick, point, out CadCurveHit? hit))
+        if (!CadGeometry.TryHitFromPick(uidoc.Document, pick, point, out CadCurveHit hit))
             throw new InvalidOperationException("No line found at that click. Click an imported CAD line, model line, or detail line.");
-        Place(uidoc, hit!, point, symbol);
+        Place(uidoc, hit, point, symbol);
     }
 
     /// <summary>Places one family symbol on a CAD curve near <paramref name="pickPoint"/>.</summary>
     public static void Place(UIDocument uidoc, ImportInstance cad, XYZ pickPoint, FamilySymbol symbol)
     {
-        if (!CadGeometry.TryHitNearestCurve(cad, pickPoint, out CadCurveHit? hit))
+        if (!CadGeometry.TryHitNearestCurve(cad, pickPoint, out CadCurveHit hit))
             throw new InvalidOperationException("No CAD line, polyline, or arc found near that click.");
 
-        Place(uidoc, hit!, pickPoint, symbol);
+        Place(uidoc, hit, pickPoint, symbol);
     }
 
     /// <summary>
