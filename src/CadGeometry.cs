@@ -97,8 +97,9 @@ public static class CadGeometry
             if (direction.X < 0 || (Math.Abs(direction.X) < 1.0e-8 && direction.Y < 0))
                 direction = direction.Negate();
             // Positions are measured along the run from the seed's flattened start, so the seed
-            // always contributes 0 and its length.
-            var parameters = new List<double> { Param(first, first, direction), Param(first, second, direction) };
+            // always contributes 0 and its length (negative when the direction was flipped). Each
+            // segment is kept as one interval, its two parameters in order.
+            var intervals = new List<(double Start, double End)> { Interval(Param(first, first, direction), Param(first, second, direction)) };
 
             for (int j = i + 1; j < segments.Count; j++)
             {
@@ -117,23 +118,22 @@ public static class CadGeometry
                 if (Math.Abs(CrossZ(direction, a - first)) > 0.05) continue;
 
                 used[j] = true;
-                parameters.Add(Param(first, a, direction));
-                parameters.Add(Param(first, b, direction));
+                intervals.Add(Interval(Param(first, a, direction), Param(first, b, direction)));
             }
 
-            parameters.Sort();
-            double start = parameters[0];
-            double end = parameters[0];
-            for (int p = 1; p < parameters.Count; p++)
+            intervals.Sort();
+            double start = intervals[0].Start;
+            double end = intervals[0].End;
+            for (int p = 1; p < intervals.Count; p++)
             {
-                // Parameters are endpoints sorted along the run; a gap up to gapFeet bridges
-                // pieces. Example with gap 1: endpoints 0, 4, 4.5, 9 give one run 0..9; endpoints
-                // 0, 4, 6, 9 give 0..4 and 6..9.
-                if (parameters[p] - end <= gapFeet) end = parameters[p];
+                // Intervals are sorted by their start along the run; a run reaches the furthest end
+                // it has met, and a gap up to gapFeet bridges it to the next interval. Example with
+                // gap 1: segments 0..4 and 4.5..9 give one run 0..9; 0..4 and 6..9 give 0..4 and 6..9.
+                if (intervals[p].Start - end <= gapFeet) end = Math.Max(end, intervals[p].End);
                 else
                 {
                     AddMerged(result, first, direction, start, end);
-                    start = end = parameters[p];
+                    (start, end) = intervals[p];
                 }
             }
             AddMerged(result, first, direction, start, end);
@@ -152,6 +152,7 @@ public static class CadGeometry
 
     private static XYZ Flatten(XYZ p) => new(p.X, p.Y, 0);
     private static double Param(XYZ origin, XYZ p, XYZ dir) => (p - origin).DotProduct(dir);
+    private static (double Start, double End) Interval(double a, double b) => a <= b ? (a, b) : (b, a);
     private static double CrossZ(XYZ u, XYZ v) => u.X * v.Y - u.Y * v.X;
 
     private static List<(XYZ Start, XYZ End)> CollectSegments(Element element, Transform extra)

@@ -64,4 +64,28 @@ public class CadGeometryTests
         Assert.False(Hit(new Reference(line, new XYZ(15, -12, 0)), out _));
         Assert.False(Hit(new Reference(model.Link, new XYZ(65.5, 6, 0), model.LinkedDrawing), out _));
     }
+
+    private static string[] Merge(params (double X0, double Y0, double X1, double Y1)[] segments) => CadGeometry
+        .MergeCollinear(segments.Select(s => (new XYZ(s.X0, s.Y0, 0), new XYZ(s.X1, s.Y1, 0))).ToList(), 1.0)
+        .Select(run => $"{run.Start}-{run.End}").ToArray();
+
+    [Fact]
+    public void MergesCollinearSegmentsAcrossGapsUpTo1Ft()
+    {
+        Assert.Equal(new[] { "(0, 0, 0)-(9, 0, 0)" }, Merge((0, 0, 4, 0), (4.5, 0, 9, 0)));
+        Assert.Equal(new[] { "(0, 0, 0)-(4, 0, 0)", "(6, 0, 0)-(9, 0, 0)" }, Merge((0, 0, 4, 0), (6, 0, 9, 0)));
+    }
+
+    [Fact]
+    public void MergesSegmentsDrawnTheOtherWayOrContainedInAnother()
+    {
+        Assert.Equal(new[] { "(0, 0, 0)-(10, 0, 0)" }, Merge((10, 0, 4, 0), (0, 0, 5, 0), (8, 0, 6, 0)));
+    }
+
+    [Fact]
+    public void KeepsAParallelLineApartAndDropsRunsUnder3Ft()
+    {
+        Assert.Equal(new[] { "(0, 0, 0)-(10, 0, 0)", "(0, 0.1, 0)-(10, 0.1, 0)" },
+            Merge((0, 0, 10, 0), (0, 0.1, 10, 0.1), (0, 5, 2.5, 5)));
+    }
 }

@@ -65,4 +65,32 @@ public class CadHostBuilderTests
         Assert.Equal(FailureResolutionType.DetachElements, error.AppliedResolution);
         Assert.True(level.IsValidObject);
     }
+
+    [Fact]
+    public void BuildMakesOneVerticalPlanePerMergedRunAndReusesThemWhenBuiltAgain()
+    {
+        var doc = model.Document;
+        doc.Edit(() =>
+        {
+            NewPlane("VHP-CAD-002", -50);
+            return NewWall(CadHostBuilder.WallComment, -60);
+        });
+        string[] planes =
+        [
+            "VHP-CAD-002 (0, -50, 0) (1, 0, 0) (0, -1, 0)",
+            "VHP-CAD-001 (10, 5, 0) (1, 0, 0) (0, -1, 0)",
+            "VHP-CAD-003 (30, 5, 0) (0, 1, 0) (1, 0, 0)",
+            "VHP-CAD-004 (10, 17, 0) (1, 0, 0) (0, -1, 0)",
+            "VHP-CAD-005 (10, 5, 0) (0, 1, 0) (1, 0, 0)",
+            "VHP-CAD-006 (50, 0, 0) (0, 1, 0) (1, 0, 0)",
+        ];
+        IEnumerable<string> Planes() => doc.All<ReferencePlane>()
+            .Select(p => $"{p.Name} {p.GetPlane().Origin} {p.GetPlane().XVec} {p.GetPlane().Normal}");
+
+        Assert.Equal(5, doc.Edit(() => CadHostBuilder.Build(model.UIDocument)));
+        Assert.Equal(planes, Planes());
+        Assert.Empty(doc.All<Wall>());
+        Assert.Equal(5, doc.Edit(() => CadHostBuilder.Build(model.UIDocument)));
+        Assert.Equal(planes, Planes());
+    }
 }
