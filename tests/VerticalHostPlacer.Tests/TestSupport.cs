@@ -1,5 +1,8 @@
 using Autodesk.Revit.DB;
 
+// The command tests read what the commands' dialogs write to the console.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VerticalHostPlacer.Tests;
 
 internal static class TestSupport
