@@ -24,7 +24,6 @@ public sealed class Parameter
     public bool Set(string value) => Store(value);
     public bool Set(double value) => Store(value);
     public string AsString() => value as string;
-    public double AsDouble() => value is double d ? d : 0;
 
     private bool Store(object value)
     {
