@@ -30,7 +30,7 @@ void Run(string command, Reference? click = null)
         .Where(p => p.Name.StartsWith("VHP-CAD")))
         Console.WriteLine($"  Reference plane {plane.Name}: origin {plane.GetPlane().Origin}, normal {plane.GetPlane().Normal}");
     foreach (var instance in new FilteredElementCollector(model.Document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
-        Console.WriteLine($"  {instance.Symbol.Family.Name} : {instance.Symbol.Name} at {((LocationPoint)instance.Location).Point}, host {instance.Host.Name}");
+        Console.WriteLine($"  {instance.Symbol.Family.Name} : {instance.Symbol.Name} at {((LocationPoint)instance.Location).Point} along {instance.HandOrientation}, host {instance.Host.Name}");
 }
 
 /// <summary>What Revit does with an add-in: loads the commands that its manifest names, and runs one.</summary>

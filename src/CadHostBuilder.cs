@@ -40,8 +40,8 @@ public static class CadHostBuilder
         Document doc = uidoc.Document;
         View view = uidoc.ActiveView;
 
-        // Start from scratch every time: remove all VHP walls before rebuilding.
-        DeleteVhpWalls(doc, unusedOnly: false);
+        // Before rebuilding, remove the VHP walls that host nothing; walls with placed families stay.
+        DeleteVhpWalls(doc, unusedOnly: true);
 
         var segments = CadGeometry.CollectHostSegments(doc);
         var existingNames = new HashSet<string>(

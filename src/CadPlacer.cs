@@ -367,8 +367,8 @@ public static class CadPlacer
         XYZ n = plane.Normal.Normalize();
         XYZ up = XYZ.BasisZ;
 
-        // For a near-horizontal plane the curve direction is used, projected into the plane;
-        // otherwise the in-plane up direction is used.
+        // The curve direction is used, projected into the plane; where nothing of it is left, the
+        // plane's X is used for a near-horizontal plane, its Y otherwise.
         if (Math.Abs(n.DotProduct(up)) > 0.98)
         {
             XYZ proj = preferred - n * preferred.DotProduct(n);
@@ -377,7 +377,7 @@ public static class CadPlacer
             return plane.XVec;
         }
 
-        XYZ x = up - n * up.DotProduct(n);
+        XYZ x = preferred - n * preferred.DotProduct(n);
         if (x.GetLength() < 1e-8)
             x = plane.YVec;
         return x.Normalize();

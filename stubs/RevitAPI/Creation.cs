@@ -24,19 +24,19 @@ namespace Autodesk.Revit.Creation
         /// <summary>A work-plane-based instance, hosted on the element that the reference refers to.</summary>
         public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
             symbol.Family.FamilyPlacementType == FamilyPlacementType.WorkPlaneBased
-                ? Place(location, symbol, document.GetElement(reference.ElementId))
+                ? Place(location, symbol, document.GetElement(reference.ElementId), referenceDirection)
                 : throw new ArgumentException("The family is not work plane based.");
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host,
-            StructuralType structuralType) => Place(location, symbol, host);
+            StructuralType structuralType) => Place(location, symbol, host, referenceDirection);
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
-            Place(location, symbol, level);
+            Place(location, symbol, level, XYZ.BasisX);
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level,
-            StructuralType structuralType) => Place(location, symbol, host);
+            StructuralType structuralType) => Place(location, symbol, host, XYZ.BasisX);
 
-        private FamilyInstance Place(XYZ location, FamilySymbol symbol, Element host)
+        private FamilyInstance Place(XYZ location, FamilySymbol symbol, Element host, XYZ referenceDirection)
         {
             if (!symbol.IsActive)
                 throw new ArgumentException("The symbol is not active.");
@@ -44,7 +44,7 @@ namespace Autodesk.Revit.Creation
             if (new FilteredElementCollector(document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
                 .Any(f => f.Symbol == symbol && ((LocationPoint)f.Location).Point.DistanceTo(location) < 1e-6))
                 document.PostFailure(new FailureMessage(FailureSeverity.Warning, "There are identical instances in the same place."));
-            return new FamilyInstance(document, symbol, host, location);
+            return new FamilyInstance(document, symbol, host, location, referenceDirection);
         }
     }
 }

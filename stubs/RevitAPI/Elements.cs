@@ -191,10 +191,11 @@ public sealed class FamilySymbol : Element
 
 public sealed class FamilyInstance : Element
 {
-    internal FamilyInstance(Document document, FamilySymbol symbol, Element host, XYZ point) : base(document)
+    internal FamilyInstance(Document document, FamilySymbol symbol, Element host, XYZ point, XYZ handOrientation) : base(document)
     {
         Symbol = symbol;
         Host = host;
+        HandOrientation = handOrientation.Normalize();
         Name = symbol.Name;
         Location = new LocationPoint(point);
         parameters.Add(new Parameter("Offset from Host", BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, 0.0));
@@ -202,6 +203,9 @@ public sealed class FamilyInstance : Element
 
     public FamilySymbol Symbol { get; }
     public Element Host { get; }
+
+    /// <summary>The instance's own X direction: the reference direction it was placed with.</summary>
+    public XYZ HandOrientation { get; }
 }
 
 public sealed class Level : Element

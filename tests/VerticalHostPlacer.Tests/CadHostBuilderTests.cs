@@ -70,10 +70,14 @@ public class CadHostBuilderTests
     public void BuildMakesOneVerticalPlanePerMergedRunAndReusesThemWhenBuiltAgain()
     {
         var doc = model.Document;
-        doc.Edit(() =>
+        var usedWall = doc.Edit(() =>
         {
+            model.WallSwitch.Activate();
             NewPlane("VHP-CAD-002", -50);
-            return NewWall(CadHostBuilder.WallComment, -60);
+            NewWall(CadHostBuilder.WallComment, -60);
+            var wall = NewWall(CadHostBuilder.WallComment, -70);
+            doc.Create.NewFamilyInstance(new XYZ(5, -70, 4), model.WallSwitch, XYZ.BasisY, wall, StructuralType.NonStructural);
+            return wall;
         });
         string[] planes =
         [
@@ -89,7 +93,8 @@ public class CadHostBuilderTests
 
         Assert.Equal(5, doc.Edit(() => CadHostBuilder.Build(model.UIDocument)));
         Assert.Equal(planes, Planes());
-        Assert.Empty(doc.All<Wall>());
+        Assert.Equal(new[] { usedWall }, doc.All<Wall>());
+        Assert.Single(doc.All<FamilyInstance>());
         Assert.Equal(5, doc.Edit(() => CadHostBuilder.Build(model.UIDocument)));
         Assert.Equal(planes, Planes());
     }

@@ -22,6 +22,7 @@ public class CadPlacerTests
         var instances = model.Document.All<FamilyInstance>();
         Assert.Equal(new[] { "(20, 5, 4)", "(25, 5, 3)" }, instances.Select(TestSupport.PointOf));
         Assert.All(instances, i => Assert.Same(plane, i.Host));
+        Assert.All(instances, i => Assert.Equal("(1, 0, 0)", i.HandOrientation.ToString()));
     }
 
     [Fact]
