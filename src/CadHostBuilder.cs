@@ -50,26 +50,26 @@ public static class CadHostBuilder
             StringComparer.OrdinalIgnoreCase);
         int created = 0;
         int nameIdx = 1;
-        foreach (var (A, B) in segments)
+        foreach (var (start, end) in segments)
         {
             // Caps the planes per build at 80.
             if (created >= MaxPlanes) break;
             // The ends are flattened for the length test only. Plane matching and creation use the
             // original points.
-            XYZ a = new(A.X, A.Y, 0);
-            XYZ b = new(B.X, B.Y, 0);
+            XYZ flatStart = new(start.X, start.Y, 0);
+            XYZ flatEnd = new(end.X, end.Y, 0);
             // Length is measured on the XY projection, so Z differences in the CAD data do not
             // count toward the 3 ft minimum.
-            if (a.DistanceTo(b) < MinLength) continue;
+            if (flatStart.DistanceTo(flatEnd) < MinLength) continue;
 
-            if (FindMatchingPlane(doc, A, B) != null)
+            if (FindMatchingPlane(doc, start, end) != null)
             {
                 // A reused plane is still counted, so the MaxPlanes cap and the return value cover
                 // reused and new planes alike.
                 created++; // same geometry: plane already exists, reuse as-is
                 continue;
             }
-            if (!TryBuildPlaneVectors(A, B, out var bubble, out var free, out var cutRef))
+            if (!TryBuildPlaneVectors(start, end, out var bubble, out var free, out var cutRef))
                 continue;
             try
             {
@@ -122,10 +122,10 @@ public static class CadHostBuilder
         var toDelete = new List<ElementId>();
         foreach (Wall w in new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>())
         {
-            string cm = w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString();
+            string? comment = w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString();
             // Only walls whose comment exactly equals WallComment are touched. A null comment
             // never matches.
-            if (cm != WallComment) continue;
+            if (comment != WallComment) continue;
             // With unusedOnly, a wall that still hosts a family instance is kept.
             if (unusedOnly && hostIds.Contains(w.Id)) continue;
             toDelete.Add(w.Id);
@@ -134,7 +134,7 @@ public static class CadHostBuilder
         return toDelete.Count;
     }
 
-    private static ReferencePlane FindMatchingPlane(Document doc, XYZ a, XYZ b)
+    private static ReferencePlane? FindMatchingPlane(Document doc, XYZ a, XYZ b)
     {
         foreach (ReferencePlane rp in new FilteredElementCollector(doc)
                      .OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>())
