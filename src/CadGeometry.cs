@@ -31,7 +31,7 @@ public readonly record struct CadCurveHit(XYZ Start, XYZ End, XYZ PointOnCurve, 
 /// </summary>
 public static class CadGeometry
 {
-    private const double MinSegmentLength = 0.0032808398950131233; // 1 mm
+    internal const double MinSegmentLength = 0.0032808398950131233; // 1 mm
     private const double MinHostLength = 0.5;                   // drop near-nil slivers
 
     /// <summary>Segments of the CAD imports in the document and in its links, deduplicated and merged.</summary>

@@ -157,8 +157,8 @@ public static class CadHostBuilder
         free = b;
         cut = XYZ.BasisZ;
         XYZ dir = b - a;
-        // 1/304.8 ft is 1 mm. Shorter spans cannot be normalized into a usable direction.
-        if (dir.GetLength() < 1.0 / 304.8) return false;
+        // Spans under 1 mm cannot be normalized into a usable direction.
+        if (dir.GetLength() < CadGeometry.MinSegmentLength) return false;
         XYZ d = dir.Normalize();
         // Gram-Schmidt step that removes the segment direction from Z. For a flat segment along X,
         // d·Z = 0, so cut stays BasisZ and the plane stands vertical through the wall line.

@@ -239,7 +239,7 @@ public static class CadPlacer
 
         // Under 1 mm the segment cannot make a bound line; a 2 ft line centred on the hit point
         // along the curve direction is used instead.
-        if (a.DistanceTo(b) < 0.0032808398950131233) // 1 mm in feet
+        if (a.DistanceTo(b) < CadGeometry.MinSegmentLength)
         {
             XYZ dir = new XYZ(hit.Direction.X, hit.Direction.Y, 0);
             if (dir.IsZeroLength()) dir = XYZ.BasisX;
@@ -311,7 +311,7 @@ public static class CadPlacer
         cut = XYZ.BasisZ;
 
         XYZ dir = (b - a);
-        if (dir.GetLength() < 0.0032808398950131233) // 1 mm in feet
+        if (dir.GetLength() < CadGeometry.MinSegmentLength)
             return false;
 
         dir = dir.Normalize();
