@@ -103,7 +103,7 @@ public static class CadPlacer
             // is tried, and both messages are kept.
             return doc.Create.NewFamilyInstance(plane.GetReference(), projected, xDir, symbol);
         }
-        catch (Exception plane_ex)
+        catch (Exception planeException)
         {
             // Fallback API shape: point + refplane typed as Element.
             try
@@ -118,7 +118,7 @@ public static class CadPlacer
             catch (Exception ex)
             {
                 throw new InvalidOperationException(
-                    $"Could not host {symbol.Family.Name} : {symbol.Name} on a reference plane.\n{plane_ex.Message}\n{ex.Message}");
+                    $"Could not host {symbol.Family.Name} : {symbol.Name} on a reference plane.\n{planeException.Message}\n{ex.Message}");
             }
         }
     }
