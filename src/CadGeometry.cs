@@ -87,7 +87,7 @@ public static class CadGeometry
 
             var first = Flatten(segments[i].Start);
             var second = Flatten(segments[i].End);
-            var direction = (second - first);
+            var direction = second - first;
             // Segments that are zero length in plan have no direction and are skipped; they are
             // already marked used.
             if (direction.GetLength() < 1.0e-8) continue;
@@ -106,7 +106,7 @@ public static class CadGeometry
                 if (used[j]) continue;
                 var a = Flatten(segments[j].Start);
                 var b = Flatten(segments[j].End);
-                var candidate = (b - a);
+                var candidate = b - a;
                 if (candidate.GetLength() < 1.0e-8) continue;
                 candidate = candidate.Normalize();
                 // A dot product of at least 0.995 in absolute value keeps only candidates within

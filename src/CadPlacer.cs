@@ -310,7 +310,7 @@ public static class CadPlacer
         free = b;
         cut = XYZ.BasisZ;
 
-        XYZ dir = (b - a);
+        XYZ dir = b - a;
         if (dir.GetLength() < CadGeometry.MinSegmentLength)
             return false;
 

@@ -26,11 +26,11 @@ public static class FamilyCatalog
         foreach (ElementId id in ids)
         {
             Element? element = doc.GetElement(id);
-            FamilySymbol symbol = element switch
+            FamilySymbol? symbol = element switch
             {
                 FamilySymbol s => s,
                 FamilyInstance i => i.Symbol,
-                _ => null!
+                _ => null
             };
             if (symbol != null && IsWorkPlaneBased(symbol.Family))
                 return symbol;
