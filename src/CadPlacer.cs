@@ -369,18 +369,10 @@ public static class CadPlacer
 
         // The curve direction is used, projected into the plane; where nothing of it is left, the
         // plane's X is used for a near-horizontal plane, its Y otherwise.
-        if (Math.Abs(n.DotProduct(up)) > 0.98)
-        {
-            XYZ proj = preferred - n * preferred.DotProduct(n);
-            if (proj.GetLength() >= 1e-8)
-                return proj.Normalize();
-            return plane.XVec;
-        }
-
         XYZ x = preferred - n * preferred.DotProduct(n);
-        if (x.GetLength() < 1e-8)
-            x = plane.YVec;
-        return x.Normalize();
+        if (x.GetLength() >= 1e-8)
+            return x.Normalize();
+        return Math.Abs(n.DotProduct(up)) > 0.98 ? plane.XVec : plane.YVec.Normalize();
     }
 
     private static string NextPlaneName(Document doc)
