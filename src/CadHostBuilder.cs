@@ -41,7 +41,7 @@ public static class CadHostBuilder
         View view = uidoc.ActiveView;
 
         // Before rebuilding, remove the VHP walls that host nothing; walls with placed families stay.
-        DeleteVhpWalls(doc, unusedOnly: true);
+        DeleteUnusedVhpWalls(doc);
 
         var segments = CadGeometry.CollectHostSegments(doc);
         var existingNames = new HashSet<string>(
@@ -98,7 +98,7 @@ public static class CadHostBuilder
     /// (comment ≠ VHP-CAD-Host) are always left alone.</summary>
     public static int CleanupUnused(Document doc)
     {
-        int deleted = DeleteVhpWalls(doc, unusedOnly: true);
+        int deleted = DeleteUnusedVhpWalls(doc);
         // Host ids are collected after the walls are deleted, so instances that were hosted by
         // removed walls do not count.
         var hostIds = new HashSet<ElementId>(
@@ -114,7 +114,7 @@ public static class CadHostBuilder
         return deleted + planes.Count;
     }
 
-    private static int DeleteVhpWalls(Document doc, bool unusedOnly)
+    private static int DeleteUnusedVhpWalls(Document doc)
     {
         var hostIds = new HashSet<ElementId>(
             new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
@@ -126,8 +126,8 @@ public static class CadHostBuilder
             // Only walls whose comment exactly equals WallComment are touched. A null comment
             // never matches.
             if (comment != WallComment) continue;
-            // With unusedOnly, a wall that still hosts a family instance is kept.
-            if (unusedOnly && hostIds.Contains(w.Id)) continue;
+            // A wall that still hosts a family instance is kept.
+            if (hostIds.Contains(w.Id)) continue;
             toDelete.Add(w.Id);
         }
         if (toDelete.Count > 0) doc.Delete(toDelete);
